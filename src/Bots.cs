@@ -31,6 +31,7 @@ namespace KonamiCheatMenu
             public Fix WalkTime;
             public Fix Think;
             public uint Rng;
+            public BotBrain.Mind Mind;          // the fight mode's judgement, made on its first tick
         }
 
         internal enum Mode { Idle, Follow, Fight }
@@ -39,6 +40,7 @@ namespace KonamiCheatMenu
         private static readonly AccessTools.FieldRef<SlimeController, Fix[]> cooldownRef =
             AccessTools.FieldRefAccess<SlimeController, Fix[]>("abilityCooldownTimers");
         private static readonly Fix Tap = (Fix)0.12;
+        private static readonly bool[] brainButtons = new bool[3];
 
         public static bool Any => bots.Count > 0;
         public static Bot Get(int id) => bots.TryGetValue(id, out Bot b) ? b : null;
@@ -177,7 +179,11 @@ namespace KonamiCheatMenu
                 Vec2 pos = p.Position;
                 Player target = TargetOf(b, pos);
 
-                if (b.Mode != Mode.Idle) Think(b, p, slime, pos, target, dt);
+                // A fighting dummy is driven by BotBrain while it can see the match; otherwise by Think.
+                bool brainJump = false;
+                Vec2 brainAim = Vec2.zero, walk = Vec2.zero;
+                bool brain = b.Mode == Mode.Fight && BotBrain.Tick(b, p, slime, target, dt, out brainJump, brainButtons, out brainAim, out walk);
+                if (b.Mode != Mode.Idle && !brain) Think(b, p, slime, pos, target, dt);
 
                 // A new tap starts only after the previous hold has run out, so repeated presses
                 // stay separate.
@@ -195,16 +201,19 @@ namespace KonamiCheatMenu
 
                 Vec2 aim = b.AimDir;
                 if (b.AimAtTarget && target != null) aim = Vec2.NormalizedSafe(target.Position - pos);
+                if (brain) aim = brainAim;
                 if (aim == Vec2.zero) aim = Vec2.right; // no usable direction: face right
 
                 bool left = b.Walk < 0 && b.WalkTime > Fix.Zero;
                 bool right = b.Walk > 0 && b.WalkTime > Fix.Zero;
                 // Inputs are sent before the timers below count down, so a hold set earlier in
                 // this tick is pressed this same tick.
-                p.ForceSetInputProfile(false, false, b.Jump > Fix.Zero,
-                    b.Hold[0] > Fix.Zero, b.Hold[1] > Fix.Zero, b.Hold[2] > Fix.Zero,
+                p.ForceSetInputProfile(false, false, b.Jump > Fix.Zero || brain && brainJump,
+                    b.Hold[0] > Fix.Zero || brain && brainButtons[0], b.Hold[1] > Fix.Zero || brain && brainButtons[1],
+                    b.Hold[2] > Fix.Zero || brain && brainButtons[2],
                     Player.InputProfile.JoyStickAngleByteFromVector(aim),
-                    false, left, false, right);
+                    brain && walk.y > Fix.Zero, left || brain && walk.x < Fix.Zero,
+                    brain && walk.y < Fix.Zero, right || brain && walk.x > Fix.Zero);
 
                 // A Tap of 0.12 s stays pressed for as many fixed steps as it takes dt to bring it
                 // to zero or below.
