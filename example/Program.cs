@@ -14,7 +14,7 @@ using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using UnityEngine;
 
-static class Program
+public static class Program
 {
     static int Option(string[] args, string name, int fallback)
     {
@@ -38,13 +38,12 @@ static class Program
             string line;
             while ((line = Console.ReadLine()) != null)
             {
-                foreach (Match m in Regex.Matches(line, @"\{[a-z]+\}|.")) keys.Enqueue(m.Value);
-                keys.Enqueue("{enter}");
+                foreach (string key in Keys(line)) keys.Enqueue(key);
             }
             ended = true;
         }) { IsBackground = true }.Start();
 
-        Dictionary<string, int> shown = new Dictionary<string, int>();
+        List<string> shown = new List<string>();
         Stopwatch clock = Stopwatch.StartNew();
         int frame = 0, after = 0;
         while (after < 60)
@@ -64,7 +63,11 @@ static class Program
         return 0;
     }
 
-    static void Play(string key)
+    // A line's keys: {name} or one character each, then Enter.
+    public static IEnumerable<string> Keys(string line) =>
+        Regex.Matches(line, @"\{[a-z]+\}|.").Select(m => m.Value).Append("{enter}");
+
+    public static void Play(string key)
     {
         switch (key)
         {
@@ -82,18 +85,21 @@ static class Program
         Input.Press(code, key);
     }
 
-    // Prints the drawn text that was not there when it last printed.
-    static void Show(Dictionary<string, int> shown)
+    // Prints the drawn text that is new since it last printed: what is not in the longest run both frames share.
+    static void Show(List<string> shown)
     {
-        Dictionary<string, int> now = new Dictionary<string, int>();
-        foreach (GUI.Drawn d in GUI.Frame)
-        {
-            string text = (d.image != null ? "[" + d.image.name + "] " : "") + d.text;
-            if (text.Trim().Length == 0) continue;
-            now[text] = now.TryGetValue(text, out int n) ? n + 1 : 1;
-            if (n + 1 > (shown.TryGetValue(text, out int before) ? before : 0)) Console.WriteLine(text);
-        }
+        List<string> now = GUI.Frame.Select(d => (d.image != null ? "[" + d.image.name + "] " : "") + d.text)
+                                    .Where(t => t.Trim().Length > 0).ToList();
+        if (now.Count == 0) return; // the console is hidden: what it showed is still known
+        int[,] common = new int[shown.Count + 1, now.Count + 1];
+        for (int i = shown.Count - 1; i >= 0; i--)
+            for (int j = now.Count - 1; j >= 0; j--)
+                common[i, j] = shown[i] == now[j] ? common[i + 1, j + 1] + 1 : Math.Max(common[i + 1, j], common[i, j + 1]);
+        for (int i = 0, j = 0; j < now.Count; )
+            if (i < shown.Count && shown[i] == now[j]) { i++; j++; }
+            else if (i < shown.Count && common[i + 1, j] >= common[i, j + 1]) i++;
+            else Console.WriteLine(now[j++]);
         shown.Clear();
-        foreach (var e in now) shown[e.Key] = e.Value;
+        shown.AddRange(now);
     }
 }

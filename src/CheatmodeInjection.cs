@@ -37,6 +37,15 @@ namespace KonamiCheatMenu
     {
         private static void Postfix() { CheatNet.NewLevel(); CheatState.NewLevel(); CheatNet.Hello(); }
     }
+    [HarmonyPatch(typeof(SlimeController_CollisionDetection), "killPlayer")]
+    internal static class Patch_Kill_God
+    {
+        private static bool Prefix(SlimeController_CollisionDetection __instance)
+        {
+            SlimeController s = __instance.GetComponent<SlimeController>();
+            return CheatState.Killing || s == null || !CheatState.God(s.playerNumber);
+        }
+    }
     [HarmonyPatch(typeof(SteamSocket), "OnMessage")]
     internal static class Patch_SteamSocket_Cheats
     {

@@ -10,8 +10,14 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name = "";
+        private string objectName = "";
         internal bool destroyed;
+        // A component's name is its object's.
+        public string name
+        {
+            get => this is Component c && c.gameObject != null ? c.gameObject.name : objectName;
+            set { if (this is Component c && c.gameObject != null) c.gameObject.name = value; else objectName = value; }
+        }
 
         public static T[] FindObjectsOfType<T>() where T : class
         {
