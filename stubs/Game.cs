@@ -149,7 +149,7 @@ public class SlimeController : GameBehaviour
     public PlayerPhysics playerPhysics => GetComponent<PlayerPhysics>();
     public SlimeController_CollisionDetection GetPlayerCollision() => GetComponent<SlimeController_CollisionDetection>();
 
-    private static readonly Fix Speed = (Fix)8L, JumpSpeed = (Fix)16L;
+    private static readonly Fix Speed = (Fix)8L, Acceleration = (Fix)60L, JumpSpeed = (Fix)19L;
 
     // One simulation step of this slime: its player's input, its body, its abilities, the water.
     internal void Step(Player p, Fix dt)
@@ -157,7 +157,8 @@ public class SlimeController : GameBehaviour
         Player.InputProfile input = p.inputProfile;
         BoplBody b = body;
         b.radius = (Fix)0.76 * p.Scale;
-        b.velocity.x = (Fix)(long)((input.d ? 1 : 0) - (input.a ? 1 : 0)) * Speed;
+        Fix want = (Fix)(long)((input.d ? 1 : 0) - (input.a ? 1 : 0)) * Speed;
+        b.velocity.x = b.velocity.x + Fix.Clamp(want - b.velocity.x, -Acceleration * dt, Acceleration * dt);
         if (input.jumpButton_IS_DOWN && playerPhysics.IsGrounded()) b.velocity.y = JumpSpeed;
         playerPhysics.ground = b.Step(dt);
         bool[] pressed = { input.firstAbilityButton_IS_DOWN, input.secondAbilityButton_IS_DOWN, input.thirdAbilityButton_IS_DOWN };

@@ -102,7 +102,7 @@ public class StickyRoundedRectangle : GameBehaviour
         {
             // Inside: the nearest side.
             Fix toX = r.halfSize.x - Fix.Abs(d.x), toY = r.halfSize.y - Fix.Abs(d.y);
-            if (toX < toY) q.x = d.x >= Fix.Zero ? r.halfSize.x : -r.halfSize.x;
+            if (toX + (Fix)0.001 < toY) q.x = d.x >= Fix.Zero ? r.halfSize.x : -r.halfSize.x;
             else q.y = d.y >= Fix.Zero ? r.halfSize.y : -r.halfSize.y;
         }
         return r.position + q;
@@ -116,7 +116,7 @@ public class StickyRoundedRectangle : GameBehaviour
         Vec2 q = new Vec2(Fix.Clamp(d.x, -r.halfSize.x, r.halfSize.x), Fix.Clamp(d.y, -r.halfSize.y, r.halfSize.y));
         if (q != d) return Vec2.NormalizedSafe(d - q);
         Fix toX = r.halfSize.x - Fix.Abs(d.x), toY = r.halfSize.y - Fix.Abs(d.y);
-        if (toX < toY) return new Vec2(d.x >= Fix.Zero ? Fix.One : -Fix.One, Fix.Zero);
+        if (toX + (Fix)0.001 < toY) return new Vec2(d.x >= Fix.Zero ? Fix.One : -Fix.One, Fix.Zero);
         return new Vec2(Fix.Zero, d.y >= Fix.Zero ? Fix.One : -Fix.One);
     }
 
