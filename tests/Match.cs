@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using KonamiCheatMenu;
@@ -19,6 +20,8 @@ namespace Tests
         {
             new Harmony(Plugin.GUID).UnpatchAll(Plugin.GUID);
             Engine.Reset();
+            // A new start of the game: nobody is known to have the mod yet.
+            ((HashSet<ulong>)typeof(CheatNet).GetField("modded", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             CheatMenu.Close();
             CheatMenu.Clear();
             StandInGame.Load(2, localPlayer, port, peer);
