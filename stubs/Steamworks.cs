@@ -40,7 +40,7 @@ namespace Steamworks
                     byte[] b = socket.Receive(ref from);
                     got.Add((from.Port, b));
                 }
-                catch (SocketException) { } // a refused earlier send is reported here on some systems
+                catch (SocketException) { break; } // a refused earlier send is reported here on some systems
             }
             return got;
         }

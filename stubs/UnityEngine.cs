@@ -24,17 +24,16 @@ namespace UnityEngine
             return GameObject.scene.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
         }
 
-        public static T Instantiate<T>(T original) where T : Object
+        public static GameObject Instantiate(GameObject original)
         {
-            GameObject from = original as GameObject ?? (original as Component)?.gameObject;
-            GameObject copy = new GameObject(from.name + "(Clone)") { layer = from.layer };
-            foreach (Component c in from.components)
+            GameObject copy = new GameObject(original.name + "(Clone)") { layer = original.layer };
+            foreach (Component c in original.components)
             {
-                Component k = (Component)c.MemberwiseCloneOf();
+                Component k = (Component)c.MemberwiseClone();
                 k.gameObject = copy;
                 copy.components.Add(k);
             }
-            return original is GameObject ? (T)(Object)copy : (T)(Object)copy.components[from.components.IndexOf((Component)(Object)original)];
+            return copy;
         }
 
         public static void Destroy(Object o)
@@ -45,8 +44,6 @@ namespace UnityEngine
         }
 
         public static void DontDestroyOnLoad(Object o) { ((o as GameObject) ?? (o as Component).gameObject).keep = true; }
-
-        internal object MemberwiseCloneOf() => MemberwiseClone();
     }
 
     public class GameObject : Object
@@ -78,7 +75,7 @@ namespace UnityEngine
             Component c = (Component)Activator.CreateInstance(t);
             c.gameObject = this;
             components.Add(c);
-            Engine.Call(c, "Awake");
+            if (scene.Contains(this)) Engine.Call(c, "Awake");
             return c;
         }
 

@@ -12,8 +12,7 @@ namespace Tests
         // A dummy (player 3) beside you, with the given abilities.
         private static void WithDummy(params string[] abilities)
         {
-            Match.Start();
-            Match.Keys(Match.Konami);
+            Match.Open();
             Match.Run("dummy");
             for (int i = 0; i < abilities.Length; i++) Match.Run("give dummy " + (i + 1) + " " + abilities[i]);
         }

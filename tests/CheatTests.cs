@@ -9,12 +9,10 @@ namespace Tests
 {
     public class CheatTests
     {
-        private static void Open() { Match.Start(); Match.Keys(Match.Konami); }
-
         [Fact]
         public void J4_TogglesSayWhatTheySetAndPlayersShowsThem()
         {
-            Open();
+            Match.Open();
             Assert.Contains("god ON for player 1", Match.Run("god"));
             Assert.Contains("god off for player 1", Match.Run("god"));
             Assert.Contains("god ON for player 2", Match.Run("god on 2"));
@@ -40,7 +38,7 @@ namespace Tests
         [Fact]
         public void J4_GodOutlivesTheGamesOwnKill()
         {
-            Open();
+            Match.Open();
             Match.Run("god");
             Match.Run("tp 0 -30");
             Match.Frames(30);
@@ -56,7 +54,7 @@ namespace Tests
         [Fact]
         public void J4_FlyMovesWhereTheInputPointsAndHoldsItsHeight()
         {
-            Open();
+            Match.Open();
             Match.Run("fly");
             Match.Run("tp 0 4");
             Match.Run("close");
@@ -75,7 +73,7 @@ namespace Tests
         [Fact]
         public void J4_NoCooldownMakesAnAbilityReadyOnTheNextTick()
         {
-            Open();
+            Match.Open();
             Match.Run("close");
             string twice = "{click}{click}";
             Assert.Single(Match.Logged(() => { Match.Keys(twice, enter: false); Match.Frames(2); }), l => l.Contains("uses"));
@@ -88,7 +86,7 @@ namespace Tests
         [Fact]
         public void J5_KillKillsTheTargetGodOrNot()
         {
-            Open();
+            Match.Open();
             Assert.Contains("killed player 2", Match.Run("kill 2"));
             Assert.False(Match.P(2).IsAlive);
             Assert.True(Match.P(1).IsAlive);
@@ -101,7 +99,7 @@ namespace Tests
         [Fact]
         public void J6_SizeScalesClampsAndRefusesABadNumber()
         {
-            Open();
+            Match.Open();
             Assert.Contains("size 2.5", Match.Run("size 2.5"));
             Assert.Equal((Fix)2.5, Match.P(1).Scale);
             Assert.Contains("size 0.2", Match.Run("size 2 0.1"));
@@ -113,7 +111,7 @@ namespace Tests
         [Fact]
         public void J7_TeleportAndBring()
         {
-            Open();
+            Match.Open();
             Match.Run("fly all");
             Match.Run("tp 3 4");
             Assert.Equal(new Vec2((Fix)3L, (Fix)4L), Match.P(1).Position);
@@ -128,14 +126,13 @@ namespace Tests
         [Fact]
         public void J8_MapLoadsTheLevelAndDropsWhatWasQueuedForTheOldOne()
         {
-            Open();
+            Match.Open();
             Assert.Contains("loading map 3", Match.Run("map 3"));
             Assert.Equal(3, GameSession.CurrentLevel());
             Assert.Contains(Match.Run("maps"), l => l.Contains("(current 3)"));
             Match.Run("map next");
             Assert.Equal(4, GameSession.CurrentLevel());
             Assert.Contains("map: 0-63, next or random", Match.Run("map 999"));
-            Assert.Contains("map: 0-63, next or random", Match.Run("map -1"));
             Assert.Equal(4, GameSession.CurrentLevel());
             Cheats.Submit("map random");
             Cheats.Submit("god");

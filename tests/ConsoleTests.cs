@@ -29,7 +29,8 @@ namespace Tests
             Match.Keys(Match.Konami);
             List<string> shown = Match.Run("god");
             Assert.Equal(new[] { "> god", "god ON for player 1" }, shown.Skip(shown.IndexOf("> god")).Take(2));
-            Assert.Equal(GUI.Frame.Count, Match.Run("").Count);
+            int before = Match.Shown().Count;
+            Assert.Equal(before, Match.Run("").Count);
             Match.Run("clear");
             Assert.DoesNotContain("> god", Match.Shown());
             Match.Run("close");
@@ -41,8 +42,7 @@ namespace Tests
         [Fact]
         public void J2_TabCompletesAndUpDownPicksAmongTheCandidates()
         {
-            Match.Start();
-            Match.Keys(Match.Konami);
+            Match.Open();
             Assert.Contains("> players", Match.Run("pla{tab}"));
             Match.Keys("give me 1 {tab}", enter: false);
             Assert.Contains(GUI.Frame, d => d.text == "  Dash" && d.image.name == "Dash icon");
@@ -54,8 +54,7 @@ namespace Tests
         [Fact]
         public void J2_MistakesShowACaretUnderTheEchoedWordAndTheUsage()
         {
-            Match.Start();
-            Match.Keys(Match.Konami);
+            Match.Open();
             List<string> shown = Match.Run("gdo");
             int echo = shown.IndexOf("> gdo");
             Assert.Equal("  ^^^", shown[echo + 1]);
@@ -71,8 +70,7 @@ namespace Tests
         [Fact]
         public void J2_AClickOnTheOpenConsoleDoesNotReachTheAbilities()
         {
-            Match.Start();
-            Match.Keys(Match.Konami);
+            Match.Open();
             Assert.DoesNotContain(Match.Logged(() => { Match.Keys("{click}"); Match.Frames(3); }), l => l.Contains("uses"));
             Match.Run("close");
             Assert.Contains("player 1 uses Dash", Match.Logged(() => { Match.Keys("{click}"); Match.Frames(3); }));
@@ -81,8 +79,7 @@ namespace Tests
         [Fact]
         public void J3_InformationCommands()
         {
-            Match.Start();
-            Match.Keys(Match.Konami);
+            Match.Open();
             List<string> help = Match.Run("help");
             foreach (Commands.Command c in Commands.All) Assert.Contains(help, l => l.StartsWith("  " + c.Usage));
             foreach (string action in Commands.BotActions.Keys) Assert.Contains(help, l => l.StartsWith("  " + action));

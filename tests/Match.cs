@@ -31,6 +31,13 @@ namespace Tests
                 for (int id = 1; id < 10; id++) CheatState.Set(flag, id, false);
         }
 
+        // The game started and the console opened.
+        public static void Open()
+        {
+            Start();
+            Keys(Konami);
+        }
+
         public static void Frames(int n) { for (int i = 0; i < n; i++) Engine.Frame(); }
 
         public static void Keys(string line, bool enter = true)

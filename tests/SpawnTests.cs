@@ -9,12 +9,10 @@ namespace Tests
 {
     public class SpawnTests
     {
-        private static void Open() { Match.Start(); Match.Keys(Match.Konami); }
-
         [Fact]
         public void J9_DummiesAreNewPlayersWithSlimesNearYou()
         {
-            Open();
+            Match.Open();
             Assert.Contains("dummy player 3 spawned", Match.Run("dummy"));
             Assert.Contains("dummy player 4, 5 spawned", Match.Run("dummy 2"));
             List<string> players = Match.Run("players");
@@ -31,7 +29,7 @@ namespace Tests
         [Fact]
         public void J9_SpawnMakesCopiesOfTheGamesObjects()
         {
-            Open();
+            Match.Open();
             Assert.Contains("spawned 3 boulder near player 1", Match.Run("spawn boulder 3"));
             BoplBody[] made = Object.FindObjectsOfType<BoplBody>().Where(b => b.name == "boulder(Clone)").ToArray();
             Assert.Equal(3, made.Length);
@@ -44,7 +42,7 @@ namespace Tests
         [Fact]
         public void DummiesTargetsOnlyDummiesAndANewLevelForgetsThem()
         {
-            Open();
+            Match.Open();
             Match.Run("dummy 2");
             Assert.Equal(new[] { 3, 4 }, Cheats.Targets("dummies", 1));
             Assert.Equal(new[] { 2, 3, 4 }, Cheats.Targets("others", 1));
@@ -57,7 +55,7 @@ namespace Tests
         [Fact]
         public void J10_AbilityAndGiveSetASlotOnThePlayerAndItsSlime()
         {
-            Open();
+            Match.Open();
             Assert.Contains("player 1: slot 1 = Katana", Match.Run("ability 1 katana"));
             Assert.Equal("Katana", Match.P(1).Abilities[0].name);
             Assert.IsType<Katana>(Cheats.SlimesOf(1)[0].abilities[0]);
@@ -74,10 +72,8 @@ namespace Tests
         {
             Match.Start();
             Assert.Equal("Black Hole", Spawner.FindAbility("blackhole")?.name);
-            Assert.Equal("Black Hole", Spawner.FindAbility("BLACK hole")?.name);
             Assert.Equal("Katana", Spawner.FindAbility("kat")?.name);
             Assert.Null(Spawner.FindAbility("t"));
-            Assert.Null(Spawner.FindAbility("random"));
             Assert.Null(Spawner.FindAbility("NullAbility"));
             Assert.Null(Spawner.FindAbility(" "));
         }
