@@ -52,7 +52,7 @@ public static class Program
             if (key != null) Play(key);
             else if (ended) after++;
             Engine.Frame();
-            if (key == null || key.Length > 1) Show(shown);
+            Show(shown, key != null && key.Length > 1 && key != "{enter}");
             frame++;
             int wait = (int)(frame * 1000L / 60 - clock.ElapsedMilliseconds);
             if (wait > 0) Thread.Sleep(wait);
@@ -86,7 +86,8 @@ public static class Program
     }
 
     // Prints the drawn text that is new since it last printed: what is not in the longest run both frames share.
-    static void Show(List<string> shown)
+    // The input line (the one with the cursor, "_") only after a key that edits it other than by typing.
+    static void Show(List<string> shown, bool withInput)
     {
         List<string> now = GUI.Frame.Select(d => (d.image != null ? "[" + d.image.name + "] " : "") + d.text)
                                     .Where(t => t.Trim().Length > 0).ToList();
@@ -98,7 +99,11 @@ public static class Program
         for (int i = 0, j = 0; j < now.Count; )
             if (i < shown.Count && shown[i] == now[j]) { i++; j++; }
             else if (i < shown.Count && common[i + 1, j] >= common[i, j + 1]) i++;
-            else Console.WriteLine(now[j++]);
+            else
+            {
+                string text = now[j++];
+                if (withInput || !text.EndsWith("_")) Console.WriteLine(text);
+            }
         shown.Clear();
         shown.AddRange(now);
     }
