@@ -179,7 +179,7 @@ namespace KonamiCheatMenu
                 Vec2 pos = p.Position;
                 Player target = TargetOf(b, pos);
 
-                // A fighting dummy is driven by BotBrain while it can see the match; otherwise by Think.
+                // A fighting dummy is driven by BotBrain while its Tick can run (a slime and the physics); else by Think.
                 bool brainJump = false;
                 Vec2 brainAim = Vec2.zero, walk = Vec2.zero;
                 bool brain = b.Mode == Mode.Fight && BotBrain.Tick(b, p, slime, target, dt, out brainJump, brainButtons, out brainAim, out walk);
