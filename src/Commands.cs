@@ -26,7 +26,6 @@ namespace KonamiCheatMenu
         internal sealed class Analysis
         {
             public List<string> Tokens = new List<string>();
-            public List<int> Starts = new List<int>();
             public Command Command;
             public string Error;
             public int ErrorStart, ErrorLength;
@@ -112,13 +111,14 @@ namespace KonamiCheatMenu
         public static Analysis Analyze(string text)
         {
             Analysis a = new Analysis();
-            foreach (Match m in Words(text)) { a.Tokens.Add(m.Value); a.Starts.Add(m.Index); }
+            MatchCollection words = Words(text);
+            a.Tokens.AddRange(words.Select(m => m.Value));
             if (a.Tokens.Count == 0) return a;
             a.Command = All.FirstOrDefault(c => c.Name == a.Tokens[0].ToLowerInvariant());
             if (a.Command == null)
             {
                 a.Error = "unknown command '" + a.Tokens[0] + "' (help lists them)";
-                a.ErrorStart = a.Starts[0];
+                a.ErrorStart = words[0].Index;
                 a.ErrorLength = a.Tokens[0].Length;
                 return a;
             }
