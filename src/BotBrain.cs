@@ -577,8 +577,8 @@ namespace KonamiCheatMenu
             if (to.y > (Fix)2.2 && Fix.Abs(dx) < (Fix)7L && Next(m) % 4u == 0) jump = true;
             if (Fix.Abs(dx) < (Fix)3.5 && to.y > -(Fix)1.5 && to.y < (Fix)3L && HasReady(m, s, Kind.Slam))
                 jump = true; // get above the target to slam down on it
-            // Status text from PlanAbility, which starts with this prefix, is kept.
-            if (m.Doing == "-" || !m.Doing.StartsWith("yetenek"))
+            // Status text from PlanAbility, which starts with this prefix, is kept while its plan runs.
+            if (m.Slot < 0 || !m.Doing.StartsWith("yetenek"))
                 m.Doing = move == toward ? "yaklasiyor" : (move == 0 ? "bekliyor" : "geri cekiliyor");
             return move;
         }
