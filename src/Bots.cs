@@ -180,6 +180,7 @@ namespace KonamiCheatMenu
                 Player target = TargetOf(b, pos);
 
                 // A fighting dummy is driven by BotBrain while its Tick can run (a slime and the physics); else by Think.
+                // Jump and walk stay false and zero when it does not run; its shared buttons may hold another dummy's.
                 bool brainJump = false;
                 Vec2 brainAim = Vec2.zero, walk = Vec2.zero;
                 bool brain = b.Mode == Mode.Fight && BotBrain.Tick(b, p, slime, target, dt, out brainJump, brainButtons, out brainAim, out walk);
@@ -208,12 +209,11 @@ namespace KonamiCheatMenu
                 bool right = b.Walk > 0 && b.WalkTime > Fix.Zero;
                 // Inputs are sent before the timers below count down, so a hold set earlier in
                 // this tick is pressed this same tick.
-                p.ForceSetInputProfile(false, false, b.Jump > Fix.Zero || brain && brainJump,
+                p.ForceSetInputProfile(false, false, b.Jump > Fix.Zero || brainJump,
                     b.Hold[0] > Fix.Zero || brain && brainButtons[0], b.Hold[1] > Fix.Zero || brain && brainButtons[1],
                     b.Hold[2] > Fix.Zero || brain && brainButtons[2],
                     Player.InputProfile.JoyStickAngleByteFromVector(aim),
-                    brain && walk.y > Fix.Zero, left || brain && walk.x < Fix.Zero,
-                    brain && walk.y < Fix.Zero, right || brain && walk.x > Fix.Zero);
+                    walk.y > Fix.Zero, left || walk.x < Fix.Zero, walk.y < Fix.Zero, right || walk.x > Fix.Zero);
 
                 // A Tap of 0.12 s stays pressed for as many fixed steps as it takes dt to bring it
                 // to zero or below.
