@@ -153,7 +153,7 @@ namespace KonamiCheatMenu
         /// <summary>
         /// Values 0 to 0.999 in steps of 0.001: a draw of 123456 gives 0.456.
         /// </summary>
-        private static Fix Rand01(Mind m) => (Fix)(long)(Next(m) % 1000) / (Fix)1000L;
+        private static Fix Rand01(Mind m) => (Fix)(Next(m) % 1000) / (Fix)1000L;
 
         private static void SyncKinds(Mind m, SlimeController s)
         {
@@ -294,7 +294,7 @@ namespace KonamiCheatMenu
                 m.StuckTime = Fix.Zero;
             }
 
-            m.WantDir = new Vec2((Fix)(long)move, Fix.Zero);
+            m.WantDir = new Vec2((Fix)move, Fix.Zero);
             m.Goal = target != null ? target.Position : pos;
             // Navigate runs last and may override the move and jump chosen above.
             if (target != null)
@@ -672,7 +672,7 @@ namespace KonamiCheatMenu
         /// Probes from 1.5 ahead and 1.5 up, down 7: ground within 5.5 below foot level.
         /// </summary>
         private static bool GroundAhead(DetPhysics det, Vec2 pos, int dir) =>
-            AboveWater(det.RaycastToClosestRoundedRect(pos + new Vec2((Fix)(long)dir * (Fix)1.5, (Fix)1.5), Vec2.down, (Fix)7L));
+            AboveWater(det.RaycastToClosestRoundedRect(pos + new Vec2((Fix)dir * (Fix)1.5, (Fix)1.5), Vec2.down, (Fix)7L));
 
         private static bool GroundAt(DetPhysics det, Vec2 pos, Fix dx) =>
             AboveWater(det.RaycastToClosestRoundedRect(pos + new Vec2(dx, (Fix)1.5), Vec2.down, (Fix)7L));
@@ -793,7 +793,7 @@ namespace KonamiCheatMenu
             bool flat = normal.y > (Fix)0.5;
             // Heading back into the dead end that was just backed out of.
             bool deadEnd = grounded && move != 0 && flat && m.DeadTime > Fix.Zero && ground == m.DeadGround && move == m.DeadDir
-                && Hit(det, pos + new Vec2((Fix)(long)move * (radius + (Fix)0.6), Fix.Zero), Vec2.up * (Fix)2.8);
+                && Hit(det, pos + new Vec2((Fix)move * (radius + (Fix)0.6), Fix.Zero), Vec2.up * (Fix)2.8);
             bool routeJump = false;
             var landing = m.Landing;
             if (Live(landing) && landing.gameObject.activeInHierarchy && landing != ground)
@@ -826,13 +826,13 @@ namespace KonamiCheatMenu
                 move = 0;
                 m.Doing = "cikmazdan uzak duruyor";
             }
-            m.WantDir = new Vec2((Fix)(long)move, Fix.Zero);
+            m.WantDir = new Vec2((Fix)move, Fix.Zero);
 
             if (grounded && move != 0 && m.BackOut <= Fix.Zero)
             {
                 // Blocked means a wall within 1.4 ahead at foot height. Roofed means a wall within
                 // 2.8 overhead. A jump happens only when blocked but not roofed.
-                bool blocked = !Clear(det, pos + normal * (Fix)0.25, pos + new Vec2((Fix)(long)move * (Fix)1.4, (Fix)0.25));
+                bool blocked = !Clear(det, pos + normal * (Fix)0.25, pos + new Vec2((Fix)move * (Fix)1.4, (Fix)0.25));
                 bool roofed = !Clear(det, pos, pos + Vec2.up * (Fix)2.8);
                 if (blocked && !roofed) jump = true;
                 // A change of direction starts a new progress anchor.
@@ -876,7 +876,7 @@ namespace KonamiCheatMenu
                 if (Hit(det, pos + normal * (radius * (Fix)0.5), normal * (radius * (Fix)0.5 + (Fix)1.3))) jump = false;
                 if (move != 0 && flat && m.BackOut <= Fix.Zero)
                 {
-                    Vec2 ahead = pos + new Vec2((Fix)(long)move * (radius + (Fix)0.55), Fix.Zero);
+                    Vec2 ahead = pos + new Vec2((Fix)move * (radius + (Fix)0.55), Fix.Zero);
                     // Ahead is open at body height but a ceiling sits low above that point. This
                     // is a pocket too shallow to enter, so the bot backs out.
                     if (!Hit(det, pos, ahead - pos) && Hit(det, ahead, normal * (radius + (Fix)0.45)))
@@ -935,8 +935,8 @@ namespace KonamiCheatMenu
             m.Refresh = Fix.Zero;
             // The retreat direction is the reverse of the last travel direction, plus half a unit
             // against the blocked move. A zero result falls back to plain horizontal.
-            m.RetreatVec = Vec2.NormalizedSafe(-m.Travel + new Vec2((Fix)(long)(-move) * (Fix)0.5, Fix.Zero));
-            if (m.RetreatVec == Vec2.zero) m.RetreatVec = new Vec2((Fix)(long)(-move), Fix.Zero);
+            m.RetreatVec = Vec2.NormalizedSafe(-m.Travel + new Vec2((Fix)(-move) * (Fix)0.5, Fix.Zero));
+            if (m.RetreatVec == Vec2.zero) m.RetreatVec = new Vec2((Fix)(-move), Fix.Zero);
             m.DeadGround = ground;
             m.DeadDir = move;
             m.DeadPoint = pos;
@@ -1025,7 +1025,7 @@ namespace KonamiCheatMenu
             Vec2 prev = from;
             for (int k = 1; k <= 8; k++)
             {
-                Fix t = (Fix)(long)k / (Fix)8L;
+                Fix t = (Fix)k / (Fix)8L;
                 // The arc rises 16·t·(1−t) above the straight line, which is 4 units at its middle
                 // (t = 0.5).
                 Vec2 at = from + arc * t + Vec2.up * ((Fix)16L * t * (Fix.One - t));
@@ -1042,7 +1042,7 @@ namespace KonamiCheatMenu
         {
             // Off the ground, the input is plain horizontal.
             if (!grounded || ground == null || s == null || s.IsDestroyed)
-                return new Vec2((Fix)(long)move, Fix.Zero);
+                return new Vec2((Fix)move, Fix.Zero);
             var wd = m.WantDir;
             if (wd == Vec2.zero) return Vec2.zero;
             Vec2 fwd = ground.forwardsDirection(s.body);

@@ -49,8 +49,8 @@ namespace KonamiCheatMenu
                 if (flying && p != null)
                 {
                     Player.InputProfile input = p.inputProfile;
-                    s.body.velocity = new Vec2((Fix)(long)((input.d ? 1 : 0) - (input.a ? 1 : 0)),
-                                               (Fix)(long)((input.w ? 1 : 0) - (input.s ? 1 : 0))) * FlySpeed;
+                    s.body.velocity = new Vec2((Fix)((input.d ? 1 : 0) - (input.a ? 1 : 0)),
+                                               (Fix)((input.w ? 1 : 0) - (input.s ? 1 : 0))) * FlySpeed;
                 }
                 if (!nocd.Contains(s.playerNumber)) continue;
                 Fix[] timers = cooldownRef(s);

@@ -55,7 +55,7 @@ namespace KonamiCheatMenu
         }
 
         // Alternating sides of the sender, a little above.
-        private static Vec2 Near(int i) => new Vec2((Fix)(long)((i / 2 + 1) * 2 * (i % 2 == 0 ? 1 : -1)), (Fix)1L);
+        private static Vec2 Near(int i) => new Vec2((Fix)((i / 2 + 1) * 2 * (i % 2 == 0 ? 1 : -1)), Fix.One);
 
         public static NamedSprite? FindAbility(string name)
         {
