@@ -135,9 +135,9 @@ namespace KonamiCheatMenu
         {
             // Same id is always the same side, even without a PlayerHandler.
             if (a == b) return true;
-            var t = PlayerHandler.Get();
-            var pa = t?.GetPlayer(a);
-            var pb = t?.GetPlayer(b);
+            var handler = PlayerHandler.Get();
+            var pa = handler?.GetPlayer(a);
+            var pb = handler?.GetPlayer(b);
             // A missing player is never on the same side.
             return pa != null && pb != null && pa.Team == pb.Team;
         }
@@ -329,13 +329,13 @@ namespace KonamiCheatMenu
             foreach (var a in PlayerHandler.Get().PlayerList())
             {
                 if (a == null || !a.IsAlive || a.Id == me.Id || !SameSide(a.Id, me.Id)) continue;
-                Vec2 to2 = a.Position - from;
-                Fix along = Vec2.Dot(to2, axis);
+                Vec2 toAlly = a.Position - from;
+                Fix along = Vec2.Dot(toAlly, axis);
                 // An ally within 0.4 of either end does not count.
                 if (along < (Fix)0.4 || along > len - (Fix)0.4) continue;
                 // Perpendicular distance from the line against the body radius plus 0.7. At scale
                 // 1 the limit is 1.46.
-                if (Fix.Abs(to2.x * axis.y - to2.y * axis.x) < BodyRadius * a.Scale + (Fix)0.7) return true;
+                if (Fix.Abs(toAlly.x * axis.y - toAlly.y * axis.x) < BodyRadius * a.Scale + (Fix)0.7) return true;
             }
             return false;
         }
@@ -617,15 +617,15 @@ namespace KonamiCheatMenu
         // The player's active slime nearest to the player's position.
         internal static SlimeController SlimeOf(Player p)
         {
-            SlimeController first = null;
+            SlimeController nearest = null;
             Fix best = Fix.MaxValue;
             foreach (var s in Cheats.SlimesOf(p.Id))
             {
                 if (s == null || s.IsDestroyed || !s.gameObject.activeInHierarchy || s.body == null) continue;
                 Fix d = Vec2.SqrMagnitude(s.body.position - p.Position);
-                if (d < best) { best = d; first = s; }
+                if (d < best) { best = d; nearest = s; }
             }
-            return first;
+            return nearest;
         }
 
         private static StickyRoundedRectangle SlimeGround(Player p)

@@ -96,8 +96,8 @@ namespace KonamiCheatMenu
         }
         internal static bool Receive(ulong from, IntPtr data, int size)
         {
-            const int O = 22; // 8 + 4 + 4 + 4 + 2
-            if (size < Magic.Length + O || size > buffer.Length) return false;
+            const int Header = 22; // 8 + 4 + 4 + 4 + 2
+            if (size < Magic.Length + Header || size > buffer.Length) return false;
             Marshal.Copy(data, buffer, 0, size);
             for (int i = 0; i < Magic.Length - 1; i++) // magic only: the version byte must differ
                 if (buffer[i] != Magic[i]) return false;
@@ -110,14 +110,14 @@ namespace KonamiCheatMenu
             }
             if (buffer[3] != Magic[3]) return false;
             modded.Add(from);
-            int i2 = Magic.Length;
+            int at = Magic.Length;
             Pending p = new Pending {
-                Tick = BitConverter.ToInt64(buffer, i2), Epoch = BitConverter.ToInt32(buffer, i2 + 8),
-                Sender = BitConverter.ToInt32(buffer, i2 + 12), Seq = BitConverter.ToInt32(buffer, i2 + 16)
+                Tick = BitConverter.ToInt64(buffer, at), Epoch = BitConverter.ToInt32(buffer, at + 8),
+                Sender = BitConverter.ToInt32(buffer, at + 12), Seq = BitConverter.ToInt32(buffer, at + 16)
             };
-            int n = BitConverter.ToUInt16(buffer, i2 + 20);
-            if (i2 + O + n > size) return true;
-            p.Text = System.Text.Encoding.UTF8.GetString(buffer, i2 + O, n);
+            int n = BitConverter.ToUInt16(buffer, at + 20);
+            if (at + Header + n > size) return true;
+            p.Text = System.Text.Encoding.UTF8.GetString(buffer, at + Header, n);
             queue.Add(p);
             CheatMenu.Print("[" + PlayerName(p.Sender) + "] " + p.Text);
             return true;
