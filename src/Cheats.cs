@@ -161,10 +161,7 @@ namespace KonamiCheatMenu
                         try
                         {
                             foreach (SlimeController s in SlimesOf(id))
-                            {
-                                SlimeController_CollisionDetection col = s.GetPlayerCollision();
-                                col?.killPlayer(sender, true, true, CauseOfDeath.None);
-                            }
+                                s.GetPlayerCollision()?.killPlayer(sender, true, true, CauseOfDeath.None);
                         }
                         finally { CheatState.Killing = false; }
                         CheatMenu.Ok("killed player " + id);
@@ -233,7 +230,7 @@ namespace KonamiCheatMenu
                     if (w.Length < 3) { CheatMenu.Error("bot <dummy> <action>"); return false; }
                     List<int> who = Targets(w[1], sender).Where(id => Spawner.IsDummy(id) || w[1] != "all" && w[1] != "others").ToList();
                     if (who.Count == 0) { CheatMenu.Error("no dummy '" + w[1] + "' (spawn one with 'spawn dummy')"); return false; }
-                    foreach (int id in who) Result(Bots.Command(id, w[2].ToLowerInvariant(), Enumerable.ToList(w.Skip(3)), sender));
+                    foreach (int id in who) Result(Bots.Command(id, w[2].ToLowerInvariant(), w.Skip(3).ToList(), sender));
                     return false;
                 }
             }
@@ -273,8 +270,7 @@ namespace KonamiCheatMenu
         public static List<SlimeController> SlimesOf(int id)
         {
             List<SlimeController> result = new List<SlimeController>();
-            SlimeController[] a = UnityEngine.Object.FindObjectsOfType<SlimeController>();
-            foreach (SlimeController s in a)
+            foreach (SlimeController s in UnityEngine.Object.FindObjectsOfType<SlimeController>())
                 if (s != null && !s.IsDestroyed && s.playerNumber == id) result.Add(s);
             return result;
         }
