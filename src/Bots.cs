@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace KonamiCheatMenu
 {
-    // Controllable AI dummies ("dummy <n> use <ability>"). Every commanded action is fed through
+    // Controllable AI dummies ("bot <n> use <ability>"). Every commanded action is fed through
     // ForceSetInputProfile as a short press or hold. The AI (walking, jumping, casting) runs on a
     // small per-bot random generator seeded from the player id.
     internal static class Bots
@@ -53,7 +53,7 @@ namespace KonamiCheatMenu
             return b;
         }
 
-        // dummy <id> <action> ...  (only for dummies - never a real player's input)
+        // bot <id> <action> ...  (only for dummies - never a real player's input)
         public static string Command(int id, string action, List<string> args, int sender)
         {
             if (!Spawner.IsDummy(id)) return "!player " + id + " is not a dummy (only dummies can be controlled; spawn one with 'spawn dummy')";
@@ -74,7 +74,7 @@ namespace KonamiCheatMenu
                 {
                     int slot = a0 != null && int.TryParse(a0, out int n) ? n - 1 : -1;
                     if (slot < 0 || slot > 2) return "!slot must be 1, 2 or 3";
-                    b.Hold[slot] = Seconds(args, 1, (Fix)2);  // "dummy 2 hold 1 5" charges ability 1 for 5s
+                    b.Hold[slot] = Seconds(args, 1, (Fix)2);  // "bot 2 hold 1 5" charges ability 1 for 5s
                     return "dummy " + id + ": holding slot " + (slot + 1) + " for " + ((float)b.Hold[slot]).ToString("0.#") + " s";
                 }
                 case "jump":
